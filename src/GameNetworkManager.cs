@@ -133,6 +133,7 @@ public class GameNetworkManager : MonoBehaviour
         SteamFriends.OnGameLobbyJoinRequested += OnGameLobbyJoinRequested;
         SteamMatchmaking.OnLobbyMemberJoined += OnLobbyMemberJoined;
         SteamMatchmaking.OnLobbyMemberLeave += OnLobbyMemberLeave;
+        NetworkManager.Singleton.OnServerStarted += OnServerStarted;
     }
 
     private void OnDestroy()
@@ -257,8 +258,6 @@ public class GameNetworkManager : MonoBehaviour
         foreach (Friend player in _lobby.Members)
         {
             membersList.text += "\n" + player.Name;
-
-            AddPlayerData(player.Name, player.Id, UNET_HOST_CLIENT_ID);
         }
 
         if (NetworkManager.Singleton.LogLevel == LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Disconnected");
@@ -325,7 +324,7 @@ public class GameNetworkManager : MonoBehaviour
                 var p = image.GetPixel(x, y);
 
                 //Apply Changes...
-                texture.SetPixel(x, (int)image.Height - y, new UnityEngine.Color(p.r / 255.0f, p.g / 255.0f, p.b / 255.0f, p.a / 255.0f));
+                texture.SetPixel(x, (int)image.Height - 1 - y, new UnityEngine.Color(p.r / 255.0f, p.g / 255.0f, p.b / 255.0f, p.a / 255.0f));
             }
         }
 

@@ -128,7 +128,7 @@ public class SteamManager : MonoBehaviour
         }
         else
         {
-            NetworkManager.Singleton.gameObject.GetComponent<FacepunchTransport>().targetSteamId = lobby.Id;
+            NetworkManager.Singleton.gameObject.GetComponent<FacepunchTransport>().targetSteamId = lobby.Owner.Id;
             // On failure the buttons become visible and clickable again.
             if (!NetworkManager.Singleton.StartClient())
             {

@@ -42,7 +42,7 @@ public class SteamProfilePictures : MonoBehaviour
                 var p = image.GetPixel(x, y);
 
                 //Apply Changes...
-                texture.SetPixel(x, (int)image.Height - y, new UnityEngine.Color(p.r / 255.0f, p.g / 255.0f, p.b / 255.0f, p.a / 255.0f));
+                texture.SetPixel(x, (int)image.Height - 1 - y, new UnityEngine.Color(p.r / 255.0f, p.g / 255.0f, p.b / 255.0f, p.a / 255.0f));
             }
         }
 
