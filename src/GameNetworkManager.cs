@@ -40,7 +40,7 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (!SteamClient.IsValid)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error) Debug.LogError("[Steam] Failed to start Host, Invalid Client!", this); 
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error) Debug.LogError("[Steam] Failed to start Host, Invalid Client!", this); 
             return;
         }
 
@@ -69,7 +69,7 @@ public class GameNetworkManager : MonoBehaviour
         // On failure the buttons are shown again so the player can retry.
         if (!NetworkManager.Singleton.StartClient())
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error) Debug.LogError("[UNET] Failed to start Client", this);
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error) Debug.LogError("[UNET] Failed to start Client", this);
             buttonCanvas.alpha = 1f;
             return;
         }
@@ -194,7 +194,7 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (_result != Result.OK)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error) Debug.LogError($"[Steam] Lobby could not be created! {_result}", this);
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error) Debug.LogError($"[Steam] Lobby could not be created! {_result}", this);
             return;
         }
 
@@ -224,7 +224,7 @@ public class GameNetworkManager : MonoBehaviour
 
         if (NetworkManager.Singleton.IsHost) return;
 
-        StartClient(CurrentLobby.Value.Owner.Id);
+        StartClient(lobby.Owner.Id);
 
     }
     /// <summary>
@@ -240,14 +240,14 @@ public class GameNetworkManager : MonoBehaviour
         {
             if(PND.steamId == _friend.Id)
             {
-                if (NetworkManager.Singleton.LogLevel == LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Reconnected");
+                if (NetworkManager.Singleton.LogLevel <= LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Reconnected");
                 PND.SetPlayerConnectionStatus(PlayerNetworkData.PlayerConnectionStatus.Connected);
 
                 return;
             }
         }
 
-        if (NetworkManager.Singleton.LogLevel == LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Connected");
+        if (NetworkManager.Singleton.LogLevel <= LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Connected");
 
         AddPlayerData(_friend.Name, _friend.Id, 0);
     }
@@ -260,7 +260,7 @@ public class GameNetworkManager : MonoBehaviour
             membersList.text += "\n" + player.Name;
         }
 
-        if (NetworkManager.Singleton.LogLevel == LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Disconnected");
+        if (NetworkManager.Singleton.LogLevel <= LogLevel.Normal) Debug.Log("[Steam] " + _friend.Name + " Disconnected");
 
         // The leaver enters AwaitReconnect, which starts the timeout. Only the first matching
         // entry is changed.
@@ -296,7 +296,7 @@ public class GameNetworkManager : MonoBehaviour
 
         if (joinedLobby != RoomEnter.Success)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error) Debug.LogError($"[Steam] Could not join lobby! \n Code: {joinedLobby}", this);
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error) Debug.LogError($"[Steam] Could not join lobby! \n Code: {joinedLobby}", this);
         }
 
         else

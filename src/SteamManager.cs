@@ -106,7 +106,7 @@ public class SteamManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Hides the buttons and blocks clicks on them, then appends every member to the existing text.
+    /// Hides the buttons and blocks clicks on them, then lists every member afresh.
     /// </summary>
     private void LobbyEntered(Lobby lobby)
     {
@@ -116,6 +116,7 @@ public class SteamManager : MonoBehaviour
 
         Debug.Log($"Entered Lobby: {lobby.Id}");
         
+        membersList.text = "Members:";
         foreach (Friend player in lobby.Members)
         {
             membersList.text += "\n" + player.Name;

@@ -1,6 +1,6 @@
 // Stand-in for Facepunch's Steamworks API: the Steam client of one signed-in user, all in this
 // process; the start plays the other users and their lobbies. Tasks complete at once, and events wait
-// in a queue until RunCallbacks, as Steam's callbacks do.
+// in a queue until RunCallbacks, as Steam's callbacks do; a join's result comes after its entered event.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -219,7 +219,9 @@ namespace Steamworks.Data
             if (room.Members.Count >= room.MaxMembers) return Task.FromResult(RoomEnter.Full);
             room.Members.Add(SteamClient.SteamId);
             SteamMatchmaking.Entered(this);
-            return Task.FromResult(RoomEnter.Success);
+            var result = new TaskCompletionSource<RoomEnter>();
+            SteamClient.Queue(() => result.SetResult(RoomEnter.Success));
+            return result.Task;
         }
     }
 }

@@ -67,6 +67,8 @@ public class JobTests
         Assert.Contains("members: Members: | Bob | Alice\n", show);
         Assert.Contains("netcode: client 1 to 2", show);
         Assert.Contains("buttons: alpha 0,", show);
+        // A second lobby, after the first host left: the client is aimed at its owner.
+        Assert.Matches(@"netcode: client \d+ to 3", Run(Users + "scene GameNetworkManager\ninvite 2 4\naccept\nleaves 2\ninvite 3 4\naccept\nshow"));
 
         output = Run(Users + "scene GameNetworkManager\nloglevel Error\ninvite 2 1\naccept\nshow");
         Assert.Matches(@"Error: \[Steam\] Could not join lobby!.*\n Code: Full", output);
