@@ -94,7 +94,7 @@ public class SteamManager : MonoBehaviour
     {
         try
         {
-            await lobby.Join();
+            if (await lobby.Join() != RoomEnter.Success) throw new System.Exception();
             Debug.Log($"Joined Lobby: {lobby.Id}");
             
         }

@@ -101,6 +101,9 @@ public class JobTests
         Assert.Contains("Warning: Relay Status: Current", shows[2]);
 
         Assert.Contains("netcode: client 1 to 2", Run(Users + "scene SteamManager\ninvite 2 4\naccept\nshow"));
+        output = Run(Users + "scene SteamManager\ninvite 2 1\naccept");
+        Assert.Contains("Error: Failed to join Friends Room", output);
+        Assert.DoesNotContain("Joined Lobby", output);
         Assert.Contains("Lobby Failed to Host", Run("scene SteamManager\nclick host"));
     }
 
