@@ -282,9 +282,9 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == LogLevel.Developer) Debug.Log("[Steam] Game Joined", this);
     }
 
-    private void OnLobbyInvite(Friend _friendSteamId, Lobby _lobby)
+    private void OnLobbyInvite(Friend _friend, Lobby _lobby)
     {
-        Debug.Log("You got an invite from " + _friendSteamId.Name, this);
+        Debug.Log("You got an invite from " + _friend.Name, this);
     }
 
     /// <summary>
