@@ -64,7 +64,7 @@ public class GameNetworkManager : MonoBehaviour
         NetworkManager.Singleton.OnClientConnectedCallback += OnClientConnected;
         NetworkManager.Singleton.OnClientDisconnectCallback += OnClientDisconnected;
         //This is for Connecting to a Steam User Id
-        transport.targetSteamId = (ulong)_steamId;
+        transport.targetSteamId = _steamId;
 
         // On failure the buttons are shown again so the player can retry.
         if (!NetworkManager.Singleton.StartClient())

@@ -15,7 +15,7 @@ public class SteamProfilePictures : MonoBehaviour
         // Without a running Steam client, the name and picture keep their scene values.
         if (!SteamClient.IsValid) return;
 
-        playerName.text = SteamClient.Name.ToString();
+        playerName.text = SteamClient.Name;
 
         //Fetch the PfP of the player from Steam.
         Image? img = await SteamFriends.GetLargeAvatarAsync(SteamClient.SteamId);
